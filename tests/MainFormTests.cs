@@ -1,0 +1,32 @@
+using System.IO;
+using System.Windows.Forms;
+using PelvaRio;
+using Xunit;
+
+namespace PelvaRio.Tests
+{
+	public class MainFormTests
+	{
+		[Fact]
+		public void MainWindowListsBooksAndAddresses()
+		{
+			using (TestEnv env = new TestEnv())
+			{
+				// The book is made through the program's own screens, then a new window lists it.
+				MainForm first = new MainForm();
+				first.CreateBook(new[] { env.Write("members.txt", "taro@a.example\tTaro\tM1\nhanako@b.example,Hanako,M2\n") });
+				first.Close();
+
+				MainForm main = new MainForm();
+				Assert.Equal("members", main.lvGroup.Items[0].Text);
+				Assert.Equal("2", main.lvGroup.Items[0].SubItems[1].Text);
+				Assert.Equal(2, DEF.ACTIVE_COUNT);
+				main.SelectGroup("members");
+				Assert.Equal(2, main.lvAddress.Items.Count);
+				Assert.Equal("taro@a.example", main.lvAddress.Items[0].SubItems[1].Text);
+				Assert.Equal("Hanako", main.lvAddress.Items[1].SubItems[2].Text);
+				main.Close();
+			}
+		}
+	}
+}
