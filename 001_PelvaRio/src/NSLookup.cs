@@ -24,8 +24,8 @@ namespace PelvaRio
 			UdpClient udp = new UdpClient(AddressFamily.InterNetwork);
 			try {
 				udp.Client.ReceiveTimeout = TIMEOUT;
-				IPEndPoint server = new IPEndPoint(IPAddress.Parse(dnsServer), 53);
-				udp.Send(data, data.Length, server);
+				udp.Connect(new IPEndPoint(IPAddress.Parse(dnsServer), 53));
+				udp.Send(data, data.Length);
 				IPEndPoint from = null;
 				byte[] res = udp.Receive(ref from);
 				query.receiveResponse(res, res.Length);
