@@ -216,9 +216,9 @@ namespace PelvaRio
 		/// <param name="group"></param>
 		public static void DelGroup(string group)
 		{
-			string fname = DEF.DATA_DIR + "\\" + group + ".fdb";
-			string iname = DEF.DATA_DIR + "\\" + group + ".inf";
-			string ename = DEF.DATA_DIR + "\\" + group + ".eml";
+			string fname = DEF.DATA_DIR + "\\" + group + ".FDB";
+			string iname = DEF.DATA_DIR + "\\" + group + ".INF";
+			string ename = DEF.DATA_DIR + "\\" + group + ".EML";
 			if(File.Exists(fname)) {
 				File.Delete(fname);
 			}
@@ -250,7 +250,7 @@ namespace PelvaRio
 			}
 			else {
 
-				StreamReader sr = new StreamReader(filename, Encoding.Default);
+				StreamReader sr = new StreamReader(filename, Encoding.GetEncoding("Shift_JIS"));
 
 				string line = null;; //ファイルの続かない限りまで1行ずつ読み込む
 

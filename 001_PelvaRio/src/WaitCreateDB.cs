@@ -203,9 +203,9 @@ namespace PelvaRio
 					//ArrayListに追加したレコードを数分に分けてテーブルに流し込む。
 					act_cnt = 0;
 					// Insertion runs in the ProgressChanged handler on the UI thread, and the
-					// worker waits until Progress has counted cnt_max rows.
+					// worker waits until Progress has counted every row of the list.
 					backgroundWorker1.ReportProgress(80);
-					while(act_cnt < cnt_max) {
+					while(act_cnt < list.Count) {
 						System.Threading.Thread.Sleep(100);
 					}
 				}

@@ -147,7 +147,7 @@ namespace PelvaRio
 				// rows.
 				int k = success % 10;
 				if(k == ck) {
-					// Column 1 is written here, the same field that GetRowSuccess reads.
+					// Column 1 is the Checked field, so every matching row is selected.
 					ds_current.Update(rowno, 1, val);
 				}
 			}
