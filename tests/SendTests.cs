@@ -126,34 +126,43 @@ namespace PelvaRio.Tests
 
 		const string Relay = "[CONFIG]\r\nSMTP_USE=1\r\n[SMTP]\r\nSMTP_COUNT=2\r\n"
 			+ "SVER000=127.0.4.2\r\nPORT000=25\r\nAUTH000=1\r\nUSER000=user1\r\nPASS000={0}\r\nFROM000=sender@relay.test\r\n"
+			+ "POPFLG000=1\r\nPOPSV000=127.0.4.3\r\nPOPID000=popuser\r\nPOPPW000={1}\r\n"
 			+ "SVER001=127.0.4.8\r\nPORT001=25\r\nMUKO001=1\r\n";
 
 		[Fact]
-		public void SendViaServersWithAuth()
+		public void SendViaServersWithAuthAndPopBeforeSmtp()
 		{
-			using (TestEnv env = new TestEnv(string.Format(Relay, "secret")))
+			using (TestEnv env = new TestEnv())
 			using (SmtpServer smtp = new SmtpServer("127.0.4.2", "user1", "secret"))
+			using (Pop3Server pop = new Pop3Server("127.0.4.3", "popuser", "poppw"))
 			{
 				DnsServer.SetNameServer("127.0.4.1");
 				MainForm main = Open(env);
+				Action<string, string, string> send = (smtpPw, popPw, jobID) => {
+					env.Write("System.INI", string.Format(Relay, smtpPw, popPw));
+					MainForm.pSys.LoadData();
+					env.Write("JOB/" + jobID + ".JOB", Job("", "[[NAME]]様", "[[ID]]"));
+					Send(main, jobID);
+				};
 
-				// The server refuses MAIL without AUTH; the server marked invalid (MUKO) is not used.
-				env.Write("JOB/S1.JOB", Job("", "[[NAME]]様", "[[ID]]"));
-				Send(main, "S1");
+				// POP login, then AUTH (the server refuses MAIL without it); the server marked
+				// invalid (MUKO) is not used.
+				send("secret", "poppw", "S1");
 				Assert.Equal("無効 成功 成功", Results(main));
+				Assert.Contains("Login: user=<popuser>", pop.Log());
 				Assert.Equal(2, smtp.Messages.Length);
 				foreach (string m in smtp.Messages)
 					Assert.Contains("X-From: sender@relay.test\r\n", m);
 				Assert.Contains("From: ショップ<sender@relay.test>\r\n", Text(smtp.Messages[0]));
 
 				// A refused login fails every row without the "550" that would mark it invalid.
-				env.Write("System.INI", string.Format(Relay, "wrong"));
-				MainForm.pSys.LoadData();
-				env.Write("JOB/S2.JOB", Job("", "[[NAME]]様", "[[ID]]"));
-				Send(main, "S2");
+				send("wrong", "poppw", "S2");
 				Assert.Equal("失敗 失敗 失敗", Results(main));
-				Assert.Equal(2, smtp.Messages.Length);
 				Assert.Contains("deny@a.test\t[1] 554 Cannot connect to smtp", Log(env, "err"));
+				send("secret", "wrong", "S3");
+				Assert.Equal("失敗 失敗 失敗", Results(main));
+				Assert.Contains("deny@a.test\t[1] 001 Cannot login to pop3", Log(env, "err"));
+				Assert.Equal(2, smtp.Messages.Length);
 				main.Close();
 			}
 		}
