@@ -27,9 +27,7 @@ namespace PelvaRio
 
 	public class ProgressEvent
 	{
-		public object Target;
-		public int Percent;
-		public ProgressEvent(object target, int percent) { Target = target; Percent = percent; }
+		public ProgressEvent(object target, int percent) { }
 	}
 
 	/// <summary>
