@@ -18,7 +18,7 @@ namespace PelvaRio.Tests
 	/// </summary>
 	public class SendTests
 	{
-		const string Book = "deny@a.test\tNo\tM1\ntaro@a.test\t太郎\tM2\nhanako@b.test\tHanako\tM3\n";
+		const string Book = "taro@a.test\t太郎\tM2\ndeny@a.test\tNo\tM1\nhanako@b.test\tHanako\tM3\n";
 		static readonly Encoding Latin1 = Encoding.GetEncoding("iso-8859-1");
 
 		static string Job(string extra, string subject, string source, string date = "")
@@ -89,7 +89,7 @@ namespace PelvaRio.Tests
 		[Fact]
 		public void SendDirectToEachDomainsMX()
 		{
-			using (TestEnv env = new TestEnv("[CONFIG]\r\nSMTP_USE=0\r\n"))
+			using (TestEnv env = new TestEnv("[CONFIG]\r\nSMTP_USE=0\r\nJOB_COUNT2=1\r\n"))
 			using (new DnsServer("127.0.4.1", "a.test,127.0.4.2,10", "b.test,127.0.4.8,10"))
 			using (SmtpServer smtp = new SmtpServer("127.0.4.2"))
 			{
@@ -100,7 +100,7 @@ namespace PelvaRio.Tests
 				// does not answer (failed).
 				env.Write("JOB/D1.JOB", Job("[TYPE]\r\n1\r\n", "[[NAME]]様 お知らせ", "[[NAME]]様 ([[ID]]) [[EMAIL]]\r\n.dot line"));
 				Send(main, "D1");
-				Assert.Equal("無効 成功 失敗", Results(main));
+				Assert.Equal("成功 無効 失敗", Results(main));
 				Assert.Single(smtp.Messages);
 				string m = Text(smtp.Messages[0]);
 				Assert.Contains("X-From: info@shop.test\r\nX-Rcpt: taro@a.test\r\n", m);
@@ -111,10 +111,11 @@ namespace PelvaRio.Tests
 				Assert.Matches(@"(?m)^deny@a.test\t\[3\] 550 ", Log(env, "err"));
 				Assert.Matches(@"(?m)^hanako@b.test\t\[1\] ", Log(env, "err"));
 
-				// One-to-N, UTF-8 HTML: one message to the recipients that were accepted.
+				// One-to-N, UTF-8 HTML, one connection a domain: the refused recipient leaves the
+				// transaction open, and one message goes to the recipient accepted before it.
 				env.Write("JOB/D2.JOB", Job("[TYPE]\r\n2\r\n[ENCODE]\r\n2\r\n[KIND]\r\n0\r\n[RCPT_NAME]\r\n会員各位\r\n", "一斉のお知らせ", "<p>皆様へ</p>"));
 				Send(main, "D2");
-				Assert.Equal("無効 成功 失敗", Results(main));
+				Assert.Equal("成功 無効 失敗", Results(main));
 				Assert.Equal(2, smtp.Messages.Length);
 				m = Text(smtp.Messages[1]);
 				Assert.Contains("X-Rcpt: taro@a.test\r\nTo: 会員各位<>\r\nFrom: ショップ<info@shop.test>\r\nSubject: 一斉のお知らせ\r\n", m);
@@ -148,7 +149,7 @@ namespace PelvaRio.Tests
 				// POP login, then AUTH (the server refuses MAIL without it); the server marked
 				// invalid (MUKO) is not used.
 				send("secret", "poppw", "S1");
-				Assert.Equal("無効 成功 成功", Results(main));
+				Assert.Equal("成功 無効 成功", Results(main));
 				Assert.Contains("Login: user=<popuser>", pop.Log());
 				Assert.Equal(2, smtp.Messages.Length);
 				foreach (string m in smtp.Messages)
@@ -198,7 +199,7 @@ namespace PelvaRio.Tests
 				foreach (myJobMgr mgr in main.arr_jobmgr)
 					Assert.True(mgr.begin >= mgr.order);
 				Assert.Equal(2, smtp.Messages.Length);
-				Assert.Equal("無効 成功 成功", Results(main));
+				Assert.Equal("成功 無効 成功", Results(main));
 				main.Close();
 			}
 		}

@@ -342,10 +342,8 @@ namespace PelvaRio{
 					try{
 						mailer.RcptTo( toAddress.MemberName, rcptTo, Job.m_Encode);
 					}catch(Exception e){
+						// A refused recipient leaves the transaction open for the batch already accepted.
 						Fail(toAddress, "[3] " + e.Message);
-						mailer.Close();
-						connected = false;
-						Thread.Sleep(500);
 						continue;
 					}
 					

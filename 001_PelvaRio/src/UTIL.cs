@@ -64,6 +64,7 @@ namespace PelvaRio
 				return false;
 			}
 		}
+
 		/// <summary>
 		/// ライセンスサービスから、このインストールのサーバコマンドを取得します。
 		/// </summary>
