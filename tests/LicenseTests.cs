@@ -139,16 +139,9 @@ namespace PelvaRio.Tests
 			using(TestEnv env = new TestEnv()) {
 				MainForm main = new MainForm();
 				string shown = null;
-				Timer timer = new Timer { Interval = 100 };
-				timer.Tick += delegate {
-					foreach(Form f in Application.OpenForms.Cast<Form>().ToList()) {
-						if(f is DispPid) { shown = f.Controls["ProductID"].Text; ((Button)f.Controls["button1"]).PerformClick(); }
-					}
-				};
-				timer.Start();
+				Ui.OnOpen<DispPid>(f => { shown = f.Controls["ProductID"].Text; ((Button)f.Controls["button1"]).PerformClick(); });
 				ToolStripMenuItem help = (ToolStripMenuItem)main.MainMenuStrip.Items[main.MainMenuStrip.Items.Count - 1];
-				help.DropDownItems[0].PerformClick();
-				timer.Dispose();
+				Ui.While(() => help.DropDownItems[0].PerformClick());
 				main.Close();
 				// Made once and kept: the same ID on each call, in the form "XXXX-XXXX-XXXX-XXXX".
 				Assert.Equal(LicenseCheck.GetProductNo(), shown);

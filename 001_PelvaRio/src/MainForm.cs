@@ -197,7 +197,6 @@ namespace PelvaRio
 			}
 			string name = Path.GetFileNameWithoutExtension(files[0]);
 			new WaitCreateDB(name, list.Items).ShowDialog(this);
-			UpdateGroups();
 			SelectGroup(name);
 			UpdateGroups();
 		}
