@@ -121,6 +121,14 @@ namespace PelvaRio.Tests
 				Assert.Contains("X-Rcpt: taro@a.test\r\nTo: 会員各位<>\r\nFrom: ショップ<info@shop.test>\r\nSubject: 一斉のお知らせ\r\n", m);
 				Assert.Contains("Content-Type: text/html; charset=UTF-8\r\nContent-Transfer-Encoding: base64\r\n\r\n", m);
 				Assert.Equal("<p>皆様へ</p>\r\n", Encoding.UTF8.GetString(Convert.FromBase64String(m.Substring(m.IndexOf("\r\n\r\n") + 4))));
+
+				// One-to-N with [NOSEND] 1: the rows are marked again, and no message is sent.
+				File.Delete(Path.Combine(env.Dir, "LOG", "members.suc.txt"));
+				env.Write("JOB/D3.JOB", Job("[TYPE]\r\n2\r\n[NOSEND]\r\n1\r\n", "check", "body"));
+				Send(main, "D3");
+				Assert.Equal("成功 無効 失敗", Results(main));
+				Assert.Equal("taro@a.test", Log(env, "suc").Trim());
+				Assert.Equal(2, smtp.Messages.Length);
 				main.Close();
 			}
 		}

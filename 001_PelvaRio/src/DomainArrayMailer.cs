@@ -383,12 +383,14 @@ namespace PelvaRio{
 				}
 			}
 			
-			// The tail batch is sent here with fewer than 10 recipients. If the connection dropped
-			// earlier, this DATA fails and every row left is logged with code [5].
+			// The tail batch is sent here with fewer than 10 recipients, or reset when m_NoSend is 1.
+			// If the connection dropped earlier, this fails and every row left is logged with code [5].
 			if( successList.Count>0 ){
 			
 				try{
-					if(Job.m_Source != null){
+					if ( Job.m_NoSend == 1 ){
+						mailer.Rset();
+					}else if(Job.m_Source != null){
 						SendBody(mailer, null);
 					}
 					for(int i=0;i<successList.Count;i++){
