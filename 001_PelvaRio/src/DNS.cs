@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Xml;
 using System.Collections;
 using System.IO;
+using System.Security.Cryptography;
 
 namespace PelvaRio {
 	/// <summary>
@@ -67,7 +68,8 @@ namespace PelvaRio {
 		private string				queryHost = null;					// クエリホスト
 		private int					queryType = 0;						// クエリタイプ
 		private int					queryClass = 0;						// クエリクラス
-		private int					queryID = 0,globalID = 0;			// クエリID
+		private int					queryID = 0;						// クエリID
+		private static RandomNumberGenerator	rng = RandomNumberGenerator.Create();	// クエリID の乱数
 		private bool				authoritative = false;				// authoritative応答
 		private bool				truncated = false;					// truncated応答
 		private bool				recursive = false;					// recursive応答
@@ -93,7 +95,9 @@ namespace PelvaRio {
 			this.queryHost = host;
 			this.queryType = type;
 			this.queryClass = clas;
-			this.queryID = (++globalID) % 65536;
+			byte[] id = new byte[2];
+			rng.GetBytes(id);
+			this.queryID = (id[0] << 8) | id[1];
 		}
 		/// <summary>
 		/// クエリしたホストを返す
@@ -308,7 +312,7 @@ namespace PelvaRio {
 		public DNSInputStream(byte[] data,int off,int len)	{
 			buf=data;
 			pos=off;
-			m_Len=len;
+			m_Len=off+len;		// 読み取りの終わりの位置
 		}
 
 		// ドメイン名読みとり
@@ -482,7 +486,7 @@ namespace PelvaRio {
 					break;
 				case DNS.TYPE_TXT:
 					string str;
-					while((str=rrDataIn.ReadString()).Length > 0) {
+					while(rrDataIn.pos < rrDataIn.m_Len && (str=rrDataIn.ReadString()).Length > 0) {
 						ResourceRecord.texts.Add(str);
 					}
 					break;
@@ -715,7 +719,11 @@ namespace PelvaRio {
 	
 		// キャッシュデータ削除
 		public void Delete() {
-			doc.RemoveAll();
+			lock(domainNodes) {
+				doc.RemoveAll();
+				root = doc.AppendChild(doc.CreateElement("DNSCache"));
+				domainNodes.Clear();
+			}
 		}
 	
 		/// <summary>

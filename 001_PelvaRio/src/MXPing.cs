@@ -34,11 +34,14 @@ namespace PelvaRio
 			// limit how long the connect itself takes.
 			tcpClient.SendTimeout = 500;
 			tcpClient.ReceiveTimeout = 500;
-			Stream stream = tcpClient.GetStream();
+			try {
+				Stream stream = tcpClient.GetStream();
 
-			ReadLine(stream);
-			WriteLine(stream, "Quit\r\n");
-			tcpClient.Close();
+				ReadLine(stream);
+				WriteLine(stream, "Quit\r\n");
+			} finally {
+				tcpClient.Close();
+			}
 
 			DateTime end = DateTime.Now;
 
@@ -117,9 +120,8 @@ namespace PelvaRio
 			NSLookup nslookup = null;
 			nslookup = new NSLookup();
 
-			// Every server in DEF.DNS is queried, so the result is the last answer that did not
-			// throw, not the first.
-			for(int i=0; i<DEF.DNS.Count; i++)
+			// The servers in DEF.DNS are asked in order until one returns MX records.
+			for(int i=0; i<DEF.DNS.Count && (ret == null || ret.Count <= 0); i++)
 			{
 				try
 				{
