@@ -7,7 +7,7 @@ namespace PelvaRio.Tests
 {
 	/// <summary>
 	/// Loopback name server (Debian's dnsmasq) on ip:53 answering only the given MX records
-	/// ("domain,target,preference"). It also points the name-server registry setting, which
+	/// ("domain,target,preference") and TXT records ("--txt-record=..."). It also points the name-server registry setting, which
 	/// SelfDNS reads, at ip.
 	/// </summary>
 	public class DnsServer : IDisposable
@@ -23,7 +23,7 @@ namespace PelvaRio.Tests
 		{
 			SetNameServer(ip);
 			string args = "-k -C /dev/null --no-resolv --no-hosts --bind-interfaces --port=53 --pid-file= --listen-address=" + ip;
-			foreach (string m in mx) args += " --mx-host=" + m;
+			foreach (string m in mx) args += m.StartsWith("--") ? " " + m : " --mx-host=" + m;
 			ProcessStartInfo si = new ProcessStartInfo("/usr/sbin/dnsmasq", args);
 			si.UseShellExecute = false;
 			si.RedirectStandardError = true;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -98,7 +100,7 @@ namespace PelvaRio.Tests
 
 				// One-to-one, ISO-2022-JP text: deny is refused with 550 (invalid), b.test's MX
 				// does not answer (failed).
-				env.Write("JOB/D1.JOB", Job("[TYPE]\r\n1\r\n", "[[NAME]]様 お知らせ", "[[NAME]]様 ([[ID]]) [[EMAIL]]\r\n.dot line"));
+				env.Write("JOB/D1.JOB", Job("[TYPE]\r\n1\r\n", "[[NAME]]様 お知らせ", "[[NAME]]様 ]] ([[ID]]) [[EMAIL]]\r\n[PR] sale\r\n.dot line"));
 				Send(main, "D1");
 				Assert.Equal("成功 無効 失敗", Results(main));
 				Assert.Single(smtp.Messages);
@@ -106,7 +108,7 @@ namespace PelvaRio.Tests
 				Assert.Contains("X-From: info@shop.test\r\nX-Rcpt: taro@a.test\r\n", m);
 				Assert.Contains("To: 太郎<taro@a.test>\r\nFrom: ショップ<info@shop.test>\r\nSubject: 太郎様 お知らせ\r\n", m);
 				Assert.Contains("Content-Type: text/plain; charset=ISO-2022-JP\r\nContent-Transfer-Encoding: 7bit\r\n\r\n"
-					+ "太郎様 (M2) taro@a.test\r\n.dot line\r\n", m);
+					+ "太郎様 ]] (M2) taro@a.test\r\n[PR] sale\r\n.dot line\r\n", m);
 				Assert.Equal("taro@a.test", Log(env, "suc").Trim());
 				Assert.Matches(@"(?m)^deny@a.test\t\[3\] 550 ", Log(env, "err"));
 				Assert.Matches(@"(?m)^hanako@b.test\t\[1\] ", Log(env, "err"));
@@ -150,7 +152,7 @@ namespace PelvaRio.Tests
 				Action<string, string, string> send = (smtpPw, popPw, jobID) => {
 					env.Write("System.INI", string.Format(Relay, smtpPw, popPw));
 					MainForm.pSys.LoadData();
-					env.Write("JOB/" + jobID + ".JOB", Job("", "[[NAME]]様", "[[ID]]"));
+					env.Write("JOB/" + jobID + ".JOB", Job("", "[[NAME]]様", "[[NAME]] ]] [[ID]]"));
 					Send(main, jobID);
 				};
 
@@ -163,6 +165,7 @@ namespace PelvaRio.Tests
 				foreach (string m in smtp.Messages)
 					Assert.Contains("X-From: sender@relay.test\r\n", m);
 				Assert.Contains("From: ショップ<sender@relay.test>\r\n", Text(smtp.Messages[0]));
+				Assert.Contains("\r\n\r\n太郎 ]] M2\r\n", Text(smtp.Messages[0]));
 
 				// A refused login fails every row without the "550" that would mark it invalid.
 				send("wrong", "poppw", "S2");
@@ -216,13 +219,29 @@ namespace PelvaRio.Tests
 		public void MXLookupFastestServerAndCache()
 		{
 			using (TestEnv env = new TestEnv())
-			using (new DnsServer("127.0.4.1", "a.test,127.0.4.8,20", "a.test,127.0.4.2,10"))
+			using (new DnsServer("127.0.4.1", "a.test,127.0.4.8,20", "a.test,127.0.4.2,10", "--txt-record=t.test,one,two", "--txt-record=t.test,three"))
 			using (SmtpServer smtp = new SmtpServer("127.0.4.2"))
 			{
 				// MX hosts come in preference order; a server that never answers throws.
 				DEF.DNS = new ArrayList { "127.0.4.1" };
 				ArrayList mx = MXPing.LookupMX("a.test");
 				Assert.Equal(new ArrayList { "127.0.4.2", "127.0.4.8" }, mx);
+
+				// Each query has an ID of its own; each TXT record holds only its own strings.
+				DNSQuery[] q = { new DNSQuery("t.test", DNS.TYPE_TXT, DNS.CLASS_IN), new DNSQuery("t.test", DNS.TYPE_TXT, DNS.CLASS_IN), new DNSQuery("t.test", DNS.TYPE_TXT, DNS.CLASS_IN) };
+				Assert.NotEqual(1, q.Select(x => x.getQueryID()).Distinct().Count());
+				using (UdpClient udp = new UdpClient("127.0.4.1", 53))
+				{
+					udp.Client.ReceiveTimeout = 5000;
+					udp.Send(q[0].extractQuery(), q[0].extractQuery().Length);
+					IPEndPoint from = null;
+					byte[] reply = udp.Receive(ref from);
+					q[0].receiveResponse(reply, reply.Length);
+				}
+				List<string> texts = new List<string>();
+				for (IEnumerator e = q[0].getAnswers(); e.MoveNext(); ) texts.Add(string.Join(",", ((DNSRR)e.Current).texts.ToArray()));
+				texts.Sort();
+				Assert.Equal(new[] { "one,two", "three" }, texts);
 				using (new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.4.9"), 53)))
 					Assert.Throws<SocketException>(() => new NSLookup().getMX("127.0.4.9", "a.test"));
 				// Without an MX record the domain itself is the mail host.

@@ -134,8 +134,11 @@ namespace PelvaRio
 
 				SysLog.LOG.syslog("送信対象アドレス数 = {0}", totalCount);
 			}
-			catch(Exception)
+			catch(Exception e)
 			{
+				// A partial list is not sent: no row counts as picked.
+				totalCount = 0;
+				SysLog.LOG.syslog("送信対象アドレスの読み込みエラー : {0}", e.Message);
 			}
 		}
 	}

@@ -91,9 +91,9 @@ namespace PelvaRio{
 		}
 		
 		public void Work(){
+			System.Timers.Timer aTimer = new System.Timers.Timer();
 			try{
 				
-				System.Timers.Timer aTimer = new System.Timers.Timer();
 				if( MainForm.pSys.m_config.m_SlowSend){
 					permit_set();
 					aTimer.Elapsed+=new ElapsedEventHandler(OnTimer);
@@ -129,6 +129,7 @@ namespace PelvaRio{
 			}catch(Exception e){
 				FailAll(e.Message);
 			}finally{
+				aTimer.Dispose();
 				// OnEnd fires even after FailAll, so listeners always see the domain finish
 				// exactly once per Work call.
 				if( onEnd != null){
@@ -146,6 +147,7 @@ namespace PelvaRio{
 				thread.IsBackground = true;
 				thread.Name = "S," + domain;
 				listMailer.threads.Add(thread);//registered
+				this.subCount++;	// counted before it runs, so the main thread sees it at once
 				thread.Start();
 				return true;
 			}
@@ -154,11 +156,6 @@ namespace PelvaRio{
 		
 		//subcall
 		private void NewThread(){
-			//increase
-			lock(this){
-				this.subCount++;
-			}
-			
 			if( Job.m_Type== 1 ){//one to one
 				SendMailOneToOne( false );
 			}else{
@@ -558,9 +555,8 @@ namespace PelvaRio{
 		{
 			NSLookup lkup = null;
 			lkup = new NSLookup();
-			// Every DNS server is queried and the last answer that does not throw wins, even if an
-			// earlier one found records.
-			for(int i=0;i<DEF.DNS.Count;i++){ 
+			// The DNS servers are asked in order until one returns MX records.
+			for(int i=0;i<DEF.DNS.Count && (mx == null || mx.Count <= 0);i++){ 
 				try{
 					mx = lkup.getMX((string)DEF.DNS[i],domain);
 				}
@@ -692,7 +688,7 @@ namespace PelvaRio{
 					// Tags whose key is not in hash are dropped, not kept. E.g. "Hi [[NAME]]
 					// [[X]]" becomes "Hi Taro ". Matching ignores case and surrounding spaces.
 					int start = data.IndexOf(start_tag);
-					int end = data.IndexOf(end_tag);
+					int end = start < 0 ? -1 : data.IndexOf(end_tag, start);
 					if(start != -1 && end != -1)
 					{
 						replace = true;

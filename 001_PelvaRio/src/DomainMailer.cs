@@ -68,12 +68,15 @@ namespace PelvaRio
 		public void Stop()
 		{
 			stop = true;
-			for(int i=0;i<threads.Count;i++) {
-				try {
-					Thread thread = (Thread)threads[i];
-					thread.Abort();
-				}
-				catch(Exception) {
+			// The same lock as StartArrayMailer, so no mailer is started during or after the abort pass.
+			lock(this) {
+				for(int i=0;i<threads.Count;i++) {
+					try {
+						Thread thread = (Thread)threads[i];
+						thread.Abort();
+					}
+					catch(Exception) {
+					}
 				}
 			}
 			for(int i=0;i<mailers.Count;i++) {
@@ -144,7 +147,7 @@ namespace PelvaRio
 		private bool StartArrayMailer(DomainArrayMailer aMailer)
 		{
 			lock(this) {
-				if(RunningCount("M") >= MAX_MAIN_THREAD) return false;
+				if(stop || RunningCount("M") >= MAX_MAIN_THREAD) return false;
 
 				aMailer.OnSuccess += succLog;
 				aMailer.OnFail += failLog;

@@ -135,10 +135,10 @@ namespace PelvaRio
 		public void FailCount( object obj, LogEvent evt )
 		{
 			lock(this) {
-				// A reply containing "550" anywhere, or the no-MX text, marks the row 2 and counts
-				// it in m_Muko; any other failure marks 0 and counts in m_Fail. The "550" test is
-				// a substring match, so it also hits that digit run inside other text.
-				if( (evt.Log.IndexOf("550")>=0) || (evt.Log.IndexOf("554 Cannot find MX Server")>=0) ) {
+				// A reply code of 550 (after the "[n] " step prefix, or leading), or the no-MX
+				// text, marks the row 2 and counts it in m_Muko; any other failure marks 0 and
+				// counts in m_Fail.
+				if( (evt.Log.IndexOf("] 550")>=0) || evt.Log.StartsWith("550") || (evt.Log.IndexOf("554 Cannot find MX Server")>=0) ) {
 					table.Update( evt.Row.Number, "Success", 2 );
 					this.m_Muko++;
 				} else {
@@ -235,9 +235,9 @@ namespace PelvaRio
 			while( inp.Peek() != -1 ) {
 				string ss = inp.ReadLine() ;
 				// A line is a section header only if it starts with one "[" and has at least two
-				// characters; a line starting "[[" is kept as data, so body text may begin with a
-				// bracket.
-				if( (ss != null) && (ss.Length > 1) && (ss.Substring(0,1) == "[") && (ss.Substring(1,1) != "[") ) {
+				// characters; a line starting "[[" is kept as data. [SOURCE] is the last section:
+				// every line after it is body text, even one starting with "[".
+				if( (w_Section != "[SOURCE]") && (ss != null) && (ss.Length > 1) && (ss.Substring(0,1) == "[") && (ss.Substring(1,1) != "[") ) {
 					w_Section = ss.Trim();
 				} else {
 					// Lines before the first header are dropped; for single-value sections a later
@@ -285,8 +285,7 @@ namespace PelvaRio
 						this.m_Subject = ss;
 					}
 					if( w_Section == "[SOURCE]" ) {
-						// Source lines accumulate with CRLF appended, so a round trip through
-						// Write and Read adds a trailing line break each time.
+						// Source lines accumulate with CRLF appended; Write writes them back as they are.
 						this.m_Source = m_Source + ss + "\r\n";
 					}
 				}	
@@ -329,7 +328,7 @@ namespace PelvaRio
 			inp.WriteLine( "[SUBJECT]" );   
 			inp.WriteLine( this.m_Subject );	 
 			inp.WriteLine( "[SOURCE]" );   
-			inp.WriteLine( this.m_Source );	 
+			inp.Write( this.m_Source );	 
 			inp.Close() ;
 		}
 	}

@@ -132,9 +132,9 @@ namespace PelvaRio
         /// </summary>
         public void Work()
         {
+            System.Timers.Timer tm = new System.Timers.Timer();
             try
             {
-                System.Timers.Timer tm = new System.Timers.Timer();
                 if (MainForm.pSys.m_config.m_SlowSend)
                 {
                     permit_set();
@@ -166,6 +166,7 @@ namespace PelvaRio
             }
             finally
             {
+                tm.Dispose();
                 if (r != null)
                 {
                     // The end event reports 100 whether the run finished normally or failed.
@@ -188,6 +189,8 @@ namespace PelvaRio
                 newThread.IsBackground = true;
                 newThread.Name = "S," + this.SmtpServer;
                 this.listMailer.threads.Add(newThread);
+                // Counted before it runs, so the main thread sees it at once.
+                this.subCount++;
                 newThread.Start();
                 return true;
             }
@@ -198,12 +201,7 @@ namespace PelvaRio
         /// </summary>
         private void NewThread()
         {
-            // subCount changes under the same lock that Work and SendMailOneToOne read it against.
-            // Work waits for it to drop back to zero.
-            lock (this)
-            {
-                this.subCount ++;
-            }
+            // NewThreadStart counted this thread; Work waits for subCount to drop back to zero.
             SendMailOneToOne( false );
             lock (this)
             {
@@ -431,7 +429,7 @@ namespace PelvaRio
                 mailer.Helo(heloName);
                 mailer.AuthLogin( this.SmtpID, this.SmtpPW);
                 // Counted only after connect, HELO and AUTH have all succeeded.
-                Mailer.smtpCount ++;
+                System.Threading.Interlocked.Increment(ref Mailer.smtpCount);
             }
             catch (System.Exception E1)
             {
@@ -596,7 +594,7 @@ namespace PelvaRio
                 {
                     // TAG内の文字列を取得
                     int startIndex = data.IndexOf(START_TAG);
-                    int endIndex = data.IndexOf(END_TAG);
+                    int endIndex = startIndex < 0 ? -1 : data.IndexOf(END_TAG, startIndex);
                     if (startIndex != -1 && endIndex != -1)
                     {
                         replaceFlag = true;
