@@ -56,6 +56,12 @@ namespace PelvaRio.Tests
 				Ui.While(() => main.AddFile(env.Write("many.txt", "a1@d.example\nA2@d.example\na3@d.example\n")));
 				Assert.Equal(5, main.lvAddress.Items.Count);
 				Assert.Contains("このバージョンでは 5 を超えるアドレスを登録出来ません", Ui.Messages);
+
+				// A new book over the limit says so too; a file that is gone is reported.
+				Ui.While(() => main.CreateBook(new[] { env.Write("six.txt", "a1@d.example\na2@d.example\na3@d.example\na4@d.example\na5@d.example\na6@d.example\n") }));
+				Assert.Contains("このバージョンではアドレス登録数が5 に制限されます", Ui.Messages);
+				Ui.While(() => main.CreateBook(new[] { Path.Combine(env.Dir, "gone.txt") }));
+				Assert.Contains(Ui.Messages, m => m.Contains("gone.txt"));
 				main.Close();
 			}
 		}
@@ -123,16 +129,20 @@ namespace PelvaRio.Tests
 				Assert.Contains("FIND=a.example", macro);
 				Assert.Contains("NEWVALUE=z.example", macro);
 
-				// Delete every ID holding "ro": taro and jiro, rows 1 and 3
-				FindAndUpdate delete = new FindAndUpdate(main, main.ds_current);
-				Ui.Show(delete, d => {
-					delete.IsDelete.Checked = true;
-					delete.FindString.Text = "ro";
-					Ui.Field<ComboBox>(d, "IDDomainCombo").SelectedIndex = 0;
-					Ui.Click(d, "okButton_Click");
-				}, main);
-				main.LoadAddresses();
-				Assert.Single(main.lvAddress.Items);
+				// Delete every ID equal to "ro" (none), then every ID holding "ro": taro and jiro, rows 1 and 3
+				foreach (int match in new[] { 0, 1 })
+				{
+					FindAndUpdate delete = new FindAndUpdate(main, main.ds_current);
+					Ui.Show(delete, d => {
+						delete.IsDelete.Checked = true;
+						delete.FindString.Text = "ro";
+						Ui.Field<ComboBox>(d, "IDDomainCombo").SelectedIndex = 0;
+						Ui.Field<ComboBox>(d, "IncludeEqualCombo").SelectedIndex = match;
+						Ui.Click(d, "okButton_Click");
+					}, main);
+					main.LoadAddresses();
+					Assert.Equal(match == 0 ? 3 : 1, main.lvAddress.Items.Count);
+				}
 				Assert.Equal("hanako@b.example", main.lvAddress.Items[0].SubItems[1].Text);
 				main.Close();
 			}

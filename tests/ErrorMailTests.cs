@@ -62,6 +62,12 @@ namespace PelvaRio.Tests
 				string[] erm = Directory.GetFiles(Path.Combine(env.Dir, "LOG"), "*.ERM");
 				Assert.Single(erm);
 				Assert.Subset(new HashSet<string>(File.ReadAllLines(erm[0])), new HashSet<string> { "taro@a.example", "jiro@a.example" });
+
+				// The .ERM file cannot be written: the user is told so, not that the mail was handled.
+				Directory.Delete(Path.Combine(env.Dir, "LOG"), true);
+				Ui.OnOpen<ErrorCheck>(f => Ui.Click(f, "ok_Click"));
+				Ui.While(() => Ui.Click(main, "mnuErrorCheck_Click"));
+				Assert.Contains(".ERM", Assert.Single(Ui.Messages));
 				main.Close();
 			}
 		}

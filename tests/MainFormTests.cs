@@ -28,5 +28,19 @@ namespace PelvaRio.Tests
 				main.Close();
 			}
 		}
+
+		[Fact]
+		public void OldConfigIsConvertedToSystemIni()
+		{
+			using (TestEnv env = new TestEnv())
+			{
+				// A lone "[" in the signature text is data, and the sections after it still count.
+				env.Write("CONFIG.INI", "[HOST_NAME]\nmail.shop.test\n[SYOMEI_DOC]\n--\n[\nShop\n[FROM_MAIL]\ninfo@shop.test\n");
+				new LibOld().Convert();
+				MainForm.pSys.LoadData();
+				Assert.Equal("mail.shop.test", MainForm.pSys.m_config.m_HostName);
+				Assert.Equal("info@shop.test", MainForm.pSys.m_config.m_FromMail);
+			}
+		}
 	}
 }

@@ -66,7 +66,7 @@ namespace PelvaRio
 		private void FindAll()
 		{
 			FindAll(new ProgressDel(this.Progress), this.findString.Text);
-			this.Close();
+			this.Invoke(new MethodInvoker(this.Close));
 		}
 
 		/// <summary>
@@ -74,7 +74,8 @@ namespace PelvaRio
 		/// </summary>
 		private void Progress() 
 		{
-			this.progressBar1.Increment(10);
+			// Called from the search thread: the bar is stepped on the window's own thread.
+			this.Invoke(new MethodInvoker(delegate { this.progressBar1.Increment(10); }));
 		}
 
 		/// <summary>
@@ -138,7 +139,7 @@ namespace PelvaRio
 
 			if (!hit) 
 			{
-				MessageBox.Show(this, "これ以上は検索する文字列がありません", "お知らせ");
+				this.Invoke(new MethodInvoker(delegate { MessageBox.Show(this, "これ以上は検索する文字列がありません", "お知らせ"); }));
 				return;
 			}
 			

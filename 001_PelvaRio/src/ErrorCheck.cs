@@ -272,8 +272,10 @@ namespace PelvaRio
 			btnOK.Enabled = true;
 			btnCancel.Enabled = true;
 
-			// エラーの有無のメッセージを表示する
-			if(this.denyCount>0) {
+			// エラーの有無のメッセージを表示する (処理の失敗はその内容を表示する)
+			if(e.Error != null) {
+				System.Windows.Forms.MessageBox.Show(this, e.Error.Message, "エラー");
+			} else if(this.denyCount>0) {
 				System.Windows.Forms.MessageBox.Show(this,this.denyCount+" 個のエラーメールを処理しました　",
 					"確認");
 			} else {

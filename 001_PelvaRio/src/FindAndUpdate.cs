@@ -310,6 +310,7 @@ namespace PelvaRio {
                 IncludeEqualCombo.SelectedIndex + 1, FindString.Text, 
                 IsDelete.Checked ? 1 : 2, NewValue.Text));
             sm.ShowDialog(this);
+            sm.Dispose();
         }
 
         // 削除が選択されたら代替文字列Textboxを無効に
@@ -321,40 +322,50 @@ namespace PelvaRio {
             }
         }
 
-        // 変更処理
+        // 変更処理 (別スレッド: 画面の値は画面のスレッドで読む)
         internal void UpdateStart() {
-            string oldWord = FindString.Text.ToLower();
+            string oldWord = null, newValue = null;
+            int column = 0, match = 0;
+            bool isDelete = false;
+            this.Invoke(new MethodInvoker(delegate {
+                oldWord = FindString.Text.ToLower();
+                newValue = NewValue.Text;
+                column = IDDomainCombo.SelectedIndex;
+                match = IncludeEqualCombo.SelectedIndex;
+                isDelete = IsDelete.Checked;
+            }));
             ArrayList delRows = new ArrayList();
             ds_current.Move(1);
             int rowCount = ds_current.RowCount;
-            this.progressBar.Maximum = 100;
+            this.Invoke(new MethodInvoker(delegate { this.progressBar.Maximum = 100; }));
             int divider = rowCount * 10 / 100;
             if (divider == 0) {
                 divider = 10;
             }
             for (int i = 1; i <= rowCount; i++) {
                 if (i % divider == 0) {
-                    this.progressBar.Increment(10);
+                    this.Invoke(new MethodInvoker(delegate { this.progressBar.Increment(10); }));
                 }
                 if (!ds_current.Next()) {
                     break;
                 }
                 string data = null;
-                if (IDDomainCombo.SelectedIndex == 0) {
+                if (column == 0) {
                     data = ds_current.GetRowID();
                 } else {
                     data = ds_current.GetRowDomain();
                 }
-                if (data.IndexOf(oldWord) != -1) {
-                    if (IsDelete.Checked) {
+                // 0: 一致する 1: 含まれる
+                if (match == 0 ? data == oldWord : data.IndexOf(oldWord) != -1) {
+                    if (isDelete) {
                         delRows.Add(i);
                     } else {
-                        string MailAddress = data.Replace(oldWord, NewValue.Text);
-                        ds_current.Update(i, IDDomainCombo.SelectedIndex + 2, MailAddress);
+                        string MailAddress = data.Replace(oldWord, newValue);
+                        ds_current.Update(i, column + 2, MailAddress);
                     }
                 }
             }
-            if (IsDelete.Checked) {
+            if (isDelete) {
                 int delStart = -1;
                 int delEnd = -1;
                 ArrayList multiDelRow = new ArrayList();
@@ -374,7 +385,7 @@ namespace PelvaRio {
                     ds_current.Delete(multiDelRow);
                 }
             }
-            Close();
+            this.Invoke(new MethodInvoker(this.Close));
         }
     }
 }

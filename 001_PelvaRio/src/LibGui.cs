@@ -414,7 +414,7 @@ namespace PelvaRio
 			token = token.ToLower();
 
 			pos = token.IndexOf("@");
-			while((pos = token.IndexOf("@")) > 0 && token.Length > 3) {
+			while((pos = token.IndexOf("@")) >= 0 && token.Length > 3) {
 
 				//@の前の記号を見ていく
 

@@ -191,12 +191,11 @@ namespace PelvaRio
             while (reader.Peek() != -1)
             {	//１行取り出し
 				s = reader.ReadLine();
-				// Empty lines are skipped before indexing, so a single-character line such as "["
-				// makes Substring(1, 1) throw.
+				// Empty lines are skipped before indexing.
 				if( s == null || s.Length == 0 ) continue;
 							
-				// A line starting with "[[" is treated as data, not as a section header.
-				if( s.Substring(0, 1) == "[" && s.Substring(1, 1) != "[" )
+				// A line starting with "[[", or a lone "[", is treated as data, not as a section header.
+				if( s.Length > 1 && s.Substring(0, 1) == "[" && s.Substring(1, 1) != "[" )
 				{
 					//項目取り出し
 					file = s.Trim();

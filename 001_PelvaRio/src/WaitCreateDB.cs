@@ -211,7 +211,7 @@ namespace PelvaRio
 				}
 
 				if(max_addr_cnt > DEF.ADDR_COUNT - DEF.ACTIVE_COUNT && DEF.ADDR_COUNT > 0) {
-					MessageBox.Show(this,"このバージョンではアドレス登録数が" + DEF.ADDR_COUNT + " に制限されます","エラー");
+					this.Invoke(new MethodInvoker(delegate { MessageBox.Show(this,"このバージョンではアドレス登録数が" + DEF.ADDR_COUNT + " に制限されます","エラー"); }));
 				}
 			}
 
@@ -270,6 +270,11 @@ namespace PelvaRio
 		/// <param name="e"></param>
 		private void backgroundWorker1_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
 		{
+			// A failed import is reported, and the table the worker left open is closed.
+			if(e.Error != null) {
+				if(table != null) table.Close();
+				MessageBox.Show(this, e.Error.Message, "エラー");
+			}
 			this.Close();
 		} 
 
