@@ -145,7 +145,9 @@ namespace SelfDNS
                 for (int j = 0; j < sub.Length; j++)
                 {
                     // This walks the whole subtree recursively, so every interface key is visited.
-                    FindKeyValue(start.OpenSubKey(sub[j]), name, arr);
+                    RegistryKey subKey = start.OpenSubKey(sub[j]);
+                    FindKeyValue(subKey, name, arr);
+                    subKey.Close();
                 }
             }
         }
@@ -192,6 +194,7 @@ namespace SelfDNS
             {
 
             }
+            proc.Close();
 
             return dnsServer;
         }		        

@@ -55,10 +55,9 @@ namespace SysLog{
 				// No separator is inserted here, unlike the log path, so the receive path must
 				// already end with one.
 				string file	= RCV_DIR + msgid + ".eml";
-				StreamWriter	sw	= File.CreateText(file);
-				sw.WriteLine(source);
-				sw.Close();
-				sw.Dispose();
+				using(StreamWriter	sw	= File.CreateText(file)){
+					sw.WriteLine(source);
+				}
 			}catch{
 			}
 		}
@@ -75,18 +74,17 @@ namespace SysLog{
 				string dd	= System.DateTime.Now.ToString("dd");
 				string file	= LOG_DIR + "\\" + yy + "-" + mm + "-" + dd + ".log";
 				try{
-					StreamWriter	st	= new StreamWriter(file, true, Encoding.GetEncoding("Shift_JIS"));
-					lock(arr_log) {
-						for(int i = 0;i < arr_log.Count;i++){
-							string log	= (string)arr_log[i];
-							st.WriteLine(log);
+					using(StreamWriter	st	= new StreamWriter(file, true, Encoding.GetEncoding("Shift_JIS"))){
+						lock(arr_log) {
+							for(int i = 0;i < arr_log.Count;i++){
+								string log	= (string)arr_log[i];
+								st.WriteLine(log);
+							}
+							// Clearing inside the same lock keeps lines added during the write from
+							// being lost.
+							arr_log.Clear();
 						}
-						// Clearing inside the same lock keeps lines added during the write from
-						// being lost.
-						arr_log.Clear();
 					}
-					st.Close();
-					st.Dispose();
 				}catch(Exception e){
 					MessageBox.Show(e.Message, "警告", MessageBoxButtons.OK, MessageBoxIcon.Stop);
 				}
