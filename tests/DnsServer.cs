@@ -7,8 +7,8 @@ namespace PelvaRio.Tests
 {
 	/// <summary>
 	/// Loopback name server (Debian's dnsmasq) on ip:53 answering only the given MX records
-	/// ("domain,target,preference") and TXT records ("--txt-record=..."). It also points the name-server registry setting, which
-	/// SelfDNS reads, at ip.
+	/// ("domain,target,preference") and TXT records ("--txt-record=..."). It also points the
+	/// name-server registry setting, which SelfDNS reads, at ip.
 	/// </summary>
 	public class DnsServer : IDisposable
 	{

@@ -233,7 +233,8 @@ namespace PelvaRio.Tests
 				using (UdpClient udp = new UdpClient("127.0.4.1", 53))
 				{
 					udp.Client.ReceiveTimeout = 5000;
-					udp.Send(q[0].extractQuery(), q[0].extractQuery().Length);
+					byte[] query = q[0].extractQuery();
+					udp.Send(query, query.Length);
 					IPEndPoint from = null;
 					byte[] reply = udp.Receive(ref from);
 					q[0].receiveResponse(reply, reply.Length);

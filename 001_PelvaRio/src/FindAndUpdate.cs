@@ -333,11 +333,11 @@ namespace PelvaRio {
                 column = IDDomainCombo.SelectedIndex;
                 match = IncludeEqualCombo.SelectedIndex;
                 isDelete = IsDelete.Checked;
+                this.progressBar.Maximum = 100;
             }));
             ArrayList delRows = new ArrayList();
             ds_current.Move(1);
             int rowCount = ds_current.RowCount;
-            this.Invoke(new MethodInvoker(delegate { this.progressBar.Maximum = 100; }));
             int divider = rowCount * 10 / 100;
             if (divider == 0) {
                 divider = 10;
