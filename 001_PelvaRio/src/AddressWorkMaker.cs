@@ -13,7 +13,7 @@ namespace PelvaRio
 	{
 		FileDataSet table;
 		Hashtable domains = null;  /* get for SmtpUse == 0 */
-		private System.Collections.ArrayList address = null;
+		private ArrayList address = null;
 		private int totalCount = -1;
 		
 		public AddressWorkMaker(FileDataSet tbl)
@@ -24,12 +24,12 @@ namespace PelvaRio
 			if(MainForm.pSys.m_config.m_SmtpUse == 0)
 				domains = new Hashtable();
 			else
-				address = new System.Collections.ArrayList();
+				address = new ArrayList();
 		}
 		public Hashtable Domains {
 			get { return domains; }
 		}
-		public System.Collections.ArrayList Address {
+		public ArrayList Address {
 			get { return address; }
 		}
 		public int TotalCount {

@@ -342,8 +342,7 @@ namespace PelvaRio {
 				int		tmp=ReadShort();
 				int		newPos=tmp&0x3FFF;
 				DNSInputStream	stream=new DNSInputStream(buf,newPos,m_Len-newPos);
-				string	tmp2=stream.ReadDomainName(steps+1);
-				return tmp2;
+				return stream.ReadDomainName(steps+1);
 			} else {
 				return "";
 			}
@@ -376,7 +375,7 @@ namespace PelvaRio {
 			int s=ReadShort();
 			long res=((long)s) << 16;
 			s=ReadShort();
-			res+=(long)s;
+			res+=s;
 			res &= 0xffffffff;
 			return res;
 		}
@@ -423,7 +422,7 @@ namespace PelvaRio {
 				default:
 					ResourceRecord.m_String="";
 					break;
-				case 1:
+				case DNS.TYPE_A:
 					ResourceRecord.m_String=string.Format("{0}.{1}.{2}.{3}",rrDataIn.ReadByte(),
 						rrDataIn.ReadByte(),rrDataIn.ReadByte(),rrDataIn.ReadByte());
 					ResourceRecord.ipAddress=ResourceRecord.m_String;
@@ -462,8 +461,8 @@ namespace PelvaRio {
 					ResourceRecord.m_String=rrDataIn.Available();
 					break;
 				case DNS.TYPE_WKS:
-					ResourceRecord.m_String=String.Concat(new object[] {rrDataIn.ReadByte(),".",
-						rrDataIn.ReadByte(),".",rrDataIn.ReadByte(),".",rrDataIn.ReadByte()});
+					ResourceRecord.m_String=string.Format("{0}.{1}.{2}.{3}",rrDataIn.ReadByte(),
+						rrDataIn.ReadByte(),rrDataIn.ReadByte(),rrDataIn.ReadByte());
 					ResourceRecord.ipAddress=ResourceRecord.m_String;
 					ResourceRecord.protocol=rrDataIn.ReadByte();
 					ResourceRecord.data=rrDataIn.Available();

@@ -553,8 +553,7 @@ namespace PelvaRio{
 		
 		private void LookupMX()
 		{
-			NSLookup lkup = null;
-			lkup = new NSLookup();
+			NSLookup lkup = new NSLookup();
 			// The DNS servers are asked in order until one returns MX records.
 			for(int i=0;i<DEF.DNS.Count && (mx == null || mx.Count <= 0);i++){ 
 				try{
@@ -569,8 +568,8 @@ namespace PelvaRio{
 			// rule when no MX exists.
 			if(mx == null || mx.Count <= 0){
 				try{
-					System.Net.IPHostEntry serversides = System.Net.Dns.Resolve(domain);
-					if(serversides == null || serversides.AddressList == null || serversides.AddressList.Length <= 0){
+					System.Net.IPHostEntry host = System.Net.Dns.Resolve(domain);
+					if(host == null || host.AddressList == null || host.AddressList.Length <= 0){
 						throw new System.Exception("554 Cannot find MX Server");
 					}
 					mx = new ArrayList();

@@ -57,26 +57,26 @@ namespace PelvaRio
 			if( hostNames.Count <= 1  ) return (string) hostNames[0];
 
 			int time = -1;		// 最速の応答時間
-			int adTim = -1;
+			int pingTime = -1;
 			string name = null;
 			foreach( string str in hostNames )
 			{
 				try
 				{
-					adTim = Ping(str);
+					pingTime = Ping(str);
 					// The first host that answers within 200 ms is taken at once, so later hosts
 					// are not tried.
-					if( adTim > 0 && adTim <= 200 )
+					if( pingTime > 0 && pingTime <= 200 )
 					{
 						// 200msec以内ならそのまま使用
 						return str;
 					}
 					// A host that throws or measures 0 ms is never chosen. If every host fails,
 					// null is returned.
-					if( adTim > 0 && ( time < 0 || adTim <= time ) )
+					if( pingTime > 0 && ( time < 0 || pingTime <= time ) )
 					{
 						name = str;
-						time = adTim;
+						time = pingTime;
 					}
 				}
 				catch
@@ -117,15 +117,14 @@ namespace PelvaRio
 		{
 			ArrayList ret = null;
 			
-			NSLookup nslookup = null;
-			nslookup = new NSLookup();
+			NSLookup nslookup = new NSLookup();
 
 			// The servers in DEF.DNS are asked in order until one returns MX records.
 			for(int i=0; i<DEF.DNS.Count && (ret == null || ret.Count <= 0); i++)
 			{
 				try
 				{
-					ret = (ArrayList) nslookup.getMX((string) DEF.DNS[i], domain);
+					ret = nslookup.getMX((string) DEF.DNS[i], domain);
 				}
 				catch(Exception)
 				{
@@ -138,8 +137,8 @@ namespace PelvaRio
 				{
 					// If no MX record is found but the domain resolves to an address, the domain
 					// itself is used as the mail server.
-					IPHostEntry nameServer = Dns.Resolve(domain);
-					if (nameServer == null || nameServer.AddressList == null || nameServer.AddressList.Length <= 0) 
+					IPHostEntry host = Dns.Resolve(domain);
+					if (host == null || host.AddressList == null || host.AddressList.Length <= 0) 
 					{
 						throw new Exception("554 Cannot find MX Server");
 					}
