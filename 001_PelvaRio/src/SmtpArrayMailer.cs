@@ -48,8 +48,8 @@ namespace PelvaRio
         //---------------------------------
         private SmtpMailer listMailer;
         private JobInfo Job;
-        private Log p, q;
-        private ProgressView r;
+        private Log onSuccess, onFail;
+        private ProgressView onEnd;
 
         private int totalCount = -1;
 
@@ -74,8 +74,8 @@ namespace PelvaRio
         /// </summary>
         public event Log OnSuccess
         {
-            add { p += value; }
-            remove { p -= value; }
+            add { onSuccess += value; }
+            remove { onSuccess -= value; }
         }
 
         /// <summary>
@@ -83,8 +83,8 @@ namespace PelvaRio
         /// </summary>
         public event Log OnFail
         {
-            add { q += value; }
-            remove { q -= value; }
+            add { onFail += value; }
+            remove { onFail -= value; }
         }
 
         /// <summary>
@@ -92,8 +92,8 @@ namespace PelvaRio
         /// </summary>
         public event ProgressView OnEnd
         {
-            add { r += value; }
-            remove { r -= value; }
+            add { onEnd += value; }
+            remove { onEnd -= value; }
         }
 
         /// <summary>
@@ -158,20 +158,20 @@ namespace PelvaRio
                     tm.Enabled = false;
                 }
             }
-            catch (System.Exception E)
+            catch (System.Exception e)
             {
                 // Any exception that reaches here marks all addresses still queued as failed with
                 // the same message.
-                FailAll(E.Message);
+                FailAll(e.Message);
             }
             finally
             {
                 tm.Dispose();
-                if (r != null)
+                if (onEnd != null)
                 {
                     // The end event reports 100 whether the run finished normally or failed.
                     ProgressEvent res = new ProgressEvent(SmtpServer, 100);
-                    r.Invoke(this, res);
+                    onEnd.Invoke(this, res);
                 }
             }
         }
@@ -221,7 +221,7 @@ namespace PelvaRio
 
             bool Slow = MainForm.pSys.m_config.m_SlowSend;
             Row address = null;
-            bool cFlg = false;
+            bool connected = false;
             // Each thread owns its own Mailer. One connection is reused for many recipients until
             // a step fails and closes it.
             Mailer mailer = new Mailer();
@@ -242,19 +242,19 @@ namespace PelvaRio
                     this.permit_set();
                 }
                 String sendTo = address.ID + "@" + address.Domain;
-                // Reconnects only after a failure has cleared cFlg. The address in hand at that
+                // Reconnects only after a failure has cleared connected. The address in hand at that
                 // time is failed with a "[1]" message and not retried.
-                if (!cFlg)
+                if (!connected)
                 {
                     try
                     {
                         ConnectAndHelo(mailer, mx);
-                        cFlg = true;
+                        connected = true;
                     }
-                    catch (System.Exception E2)
+                    catch (System.Exception e)
                     {
-                        cFlg = false;
-                        Fail(address, "[1] " + E2.Message);
+                        connected = false;
+                        Fail(address, "[1] " + e.Message);
                         mailer.Close();
                         System.Threading.Thread.Sleep(500);
                         // A subthread ends on a connect failure. The main thread goes on to the
@@ -263,7 +263,7 @@ namespace PelvaRio
                     }
                 }
 
-                if (cFlg)
+                if (connected)
                 {
                     if (!Slow)
                     {
@@ -281,11 +281,11 @@ namespace PelvaRio
                         String fromAddress = SmtpFrom;
                         mailer.MailFrom(fromAddress);
                     }
-                    catch (System.Exception E3)
+                    catch (System.Exception e)
                     {
-                        Fail(address, "[2] " + E3.Message);
+                        Fail(address, "[2] " + e.Message);
                         mailer.Close();
-                        cFlg = false;
+                        connected = false;
                         System.Threading.Thread.Sleep(500);
                         address = GetNext();
                         continue;
@@ -295,11 +295,11 @@ namespace PelvaRio
                     {
                         mailer.RcptTo(address.MemberName, sendTo, this.Job.m_Encode);
                     }
-                    catch (System.Exception E4)
+                    catch (System.Exception e)
                     {
-                        Fail(address, "[3] " + E4.Message);
+                        Fail(address, "[3] " + e.Message);
                         mailer.Close();
-                        cFlg = false;
+                        connected = false;
                         System.Threading.Thread.Sleep(500);
                         address = GetNext();
                         continue;
@@ -319,11 +319,11 @@ namespace PelvaRio
                         }
                         Success(address);
                     }
-                    catch (System.Exception E5)
+                    catch (System.Exception e)
                     {
-                        Fail(address, "[4] " + E5.Message);
+                        Fail(address, "[4] " + e.Message);
                         mailer.Close();
-                        cFlg = false;
+                        connected = false;
                         System.Threading.Thread.Sleep(500);
                     }
                 }
@@ -431,11 +431,11 @@ namespace PelvaRio
                 // Counted only after connect, HELO and AUTH have all succeeded.
                 System.Threading.Interlocked.Increment(ref Mailer.smtpCount);
             }
-            catch (System.Exception E1)
+            catch (System.Exception e)
             {
                 // A POP failure keeps its "001" text. Every other connect, HELO or AUTH error is
                 // reported as "554 Cannot connect to smtp".
-                if (E1.Message.Substring(0, 3) == "001") { throw new System.IO.IOException(E1.Message); }
+                if (e.Message.Substring(0, 3) == "001") { throw new System.IO.IOException(e.Message); }
                 throw new System.IO.IOException("554 Cannot connect to smtp");
             }
         }
@@ -476,14 +476,14 @@ namespace PelvaRio
             row.Log = msg;
             try
             {
-                int temp = Int32.Parse(row.Log.Substring(0, 3));
+                int.Parse(row.Log.Substring(0, 3));
             }
             catch (System.Exception)
             {
             }
-            if (q != null)
+            if (onFail != null)
             {
-                q.Invoke(this, new LogEvent(row));
+                onFail.Invoke(this, new LogEvent(row));
             }
         }
 
@@ -494,7 +494,7 @@ namespace PelvaRio
         private void Success(Row row)
         {
             LogEvent e = new LogEvent(row);
-            if (p != null) { p.Invoke(this, e); }
+            if (onSuccess != null) { onSuccess.Invoke(this, e); }
         }
 
         /// <summary>
