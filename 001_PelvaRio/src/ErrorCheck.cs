@@ -199,10 +199,11 @@ namespace PelvaRio
 				for(int j=0;j<recv_buff.Count;j++) {
 					string[] result = (string[])recv_buff[j];
 
-					// Reply fields are read by position: 4 is the sender, 7 the body, 9 the state.
-					string From = result[4];
+					// Reply fields are read by position: 4 is the raw body, 7 the decoded body, 9 the
+					// whole message.
+					string SrcText = result[4];
 					string Body = result[7];
-					string State = result[9];
+					string SrcMessage = result[9];
 
 					bool error_flg = false;
 					// Any keyword found in the body marks the mail as a bounce. Every address

@@ -252,7 +252,7 @@ namespace PelvaRio
 
 				StreamReader sr = new StreamReader(filename, Encoding.GetEncoding("Shift_JIS"));
 
-				string line = null;; //ファイルの続かない限りまで1行ずつ読み込む
+				string line = null; //ファイルの続かない限りまで1行ずつ読み込む
 
 				//送信者名前
 				line = sr.ReadLine();

@@ -166,7 +166,7 @@ namespace PelvaRio
 		/// </summary>
 		public void Read()
 		{
-			string file = null;
+			string section = null;
             string path = null;
 			string s = null;
 
@@ -198,7 +198,7 @@ namespace PelvaRio
 				if( s.Length > 1 && s.Substring(0, 1) == "[" && s.Substring(1, 1) != "[" )
 				{
 					//項目取り出し
-					file = s.Trim();
+					section = s.Trim();
 				}
 				else
 				{
@@ -214,7 +214,7 @@ namespace PelvaRio
 					}
 
 					//[ START_ICON ]
-					if(file == "[START_ICON]")
+					if(section == "[START_ICON]")
 					{
 						// Only the exact text "True" gives true, and every other value gives
 						// false.
@@ -222,7 +222,7 @@ namespace PelvaRio
 					}
 					
 					//[ SYOMEI_DOC ]
-					if(file == "[SYOMEI_DOC]")
+					if(section == "[SYOMEI_DOC]")
 					{
 						// Each line of a multi-line section is joined to the previous ones with
 						// CRLF.
@@ -237,98 +237,98 @@ namespace PelvaRio
 					}
 					
 					//[ PASS_USE ]
-					if(file == "[PASS_USE]")
+					if(section == "[PASS_USE]")
 					{
 						this.m_PassUse = s == "True" ? true : false;
 					}
 					
 					//[ PASSWORD ]
-					if(file == "[PASSWORD]")
+					if(section == "[PASSWORD]")
 					{
 						this.m_Password = s;
 					}
 					
 					//[ HOST_AUTO ]
-					if(file == "[HOST_AUTO]")
+					if(section == "[HOST_AUTO]")
 					{
 						this.m_HostAuto = s == "True" ? true : false;
 					}
 
 					//[ HOST_NAME ]
-					if(file == "[HOST_NAME]")
+					if(section == "[HOST_NAME]")
 					{
 						this.m_HostName = s;
 					}
 
 					//[ WAIT_TIME ]
-					if(file == "[WAIT_TIME]")
+					if(section == "[WAIT_TIME]")
 					{
-						// LIB.ToInt is used for every number read from the file.
+						// LIB.ToInt is used for every number read from the section.
 						this.m_WaitTime = LIB.ToInt(s);
 					}
 					
 					//[ SLOW_SEND ]
-					if(file == "[SLOW_SEND]")
+					if(section == "[SLOW_SEND]")
 					{
 						this.m_SlowSend = s == "True" ? true : false;
 					}
 					
 					//[ SLOW_TIME ]
-					if(file == "[SLOW_TIME]")
+					if(section == "[SLOW_TIME]")
 					{
 						this.m_SlowTime = LIB.ToInt(s);
 					}
 
 					// 行操作 DM
-					if(file == "[JOB_COUNT1]")
+					if(section == "[JOB_COUNT1]")
 					{
 						this.m_JobCount1 = LIB.ToInt(s);
 					}
 					
 					// 行操作 NE
-					if(file == "[JOB_COUNT2]")
+					if(section == "[JOB_COUNT2]")
 					{
 						this.m_JobCount2 = LIB.ToInt(s);
 					}
 
 					// 行操作 RM
-					if(file == "[JOB_COUNT3]")
+					if(section == "[JOB_COUNT3]")
 					{
 						this.m_JobCount3 = LIB.ToInt(s);
 					}
 
 					//[ FROM_MAIL ]
-					if(file == "[FROM_MAIL]")
+					if(section == "[FROM_MAIL]")
 					{
 						this.m_FromMail = s;
 					}
 					
 					//[ FROM_NAME ]
-					if(file == "[FROM_NAME]")
+					if(section == "[FROM_NAME]")
 					{
 						this.m_FromName = s;
 					}
 
 					//[ RETN_MAIL ]
-					if(file == "[RETN_MAIL]")
+					if(section == "[RETN_MAIL]")
 					{
 						this.m_RetnMail = s;
 					}
 					
 					//[ RETN_SAME ]
-					if(file == "[RETN_SAME]")
+					if(section == "[RETN_SAME]")
 					{
 						this.m_RetnSame = s == "True" ? true : false;
 					}
 
 					//[ SMTP_USE ]
-					if(file == "[SMTP_USE]")
+					if(section == "[SMTP_USE]")
 					{
 						this.m_SmtpUse = LIB.ToInt(s);
 					}
 										
 					//[ SMTP ]
-					if(file == "[SMTP]")
+					if(section == "[SMTP]")
 					{
 						try
 						{
@@ -356,10 +356,10 @@ namespace PelvaRio
 						catch(Exception)
 						{
 						}
-					}//if(file == "[SMTP]")
+					}//if(section == "[SMTP]")
 
 					//[ POP3 ]
-					if(file == "[POP3]")
+					if(section == "[POP3]")
 					{
 						try
 						{
@@ -381,34 +381,34 @@ namespace PelvaRio
 						{
 						}
 
-					}//if(file == "[POP3]")
+					}//if(section == "[POP3]")
 					
 					//[ POP_INTERVAL ]
-					if(file == "[POP_INTERVAL]")
+					if(section == "[POP_INTERVAL]")
 					{
 						this.m_PopInterval = LIB.ToInt(s);
 					}
 					
 					//[ REG_ADDR ]
-					if(file == "[REG_ADDR]")
+					if(section == "[REG_ADDR]")
 					{
 						this.m_RegAddr = s == "True" ? true : false;
 					}
 					
 					//[ DEL_ADDR ]
-					if(file == "[DEL_ADDR]")
+					if(section == "[DEL_ADDR]")
 					{
 						this.m_DelAddr = s == "True" ? true : false;
 					}
 					
 					//[ SND_SERVER ]
-					if(file == "[SND_SERVER]")
+					if(section == "[SND_SERVER]")
 					{
 						this.m_SndServer = s == "True" ? true : false;
 					}	
 					
 					//[ REG_DOC ]
-					if(file == "[REG_DOC]")
+					if(section == "[REG_DOC]")
 					{
 						if(!(this.m_RegDoc == null))
 						{
@@ -421,7 +421,7 @@ namespace PelvaRio
 					}
 					
 					//[ DEL_DOC ]
-					if(file == "[DEL_DOC]")
+					if(section == "[DEL_DOC]")
 					{
 						if(!(this.m_DelDoc == null))
 						{
@@ -434,42 +434,42 @@ namespace PelvaRio
 					}					
 
 					//[ REG_NAME ]
-					if(file == "[REG_NAME]")
+					if(section == "[REG_NAME]")
 					{
 						this.m_RegName = s == "True" ? true : false;
 					}
 
 					//[ REG_ID ]
-					if(file == "[REG_ID]")
+					if(section == "[REG_ID]")
 					{
 						this.m_RegId = s == "True" ? true : false;
 					}
 
 					//[ REG_ID1 ]
-					if(file == "[REG_ID1]")
+					if(section == "[REG_ID1]")
 					{
 						this.m_RegId1 = s == "True" ? true : false;
 					}
 
 					//[ REG_ID2 ]
-					if(file == "[REG_ID2]")
+					if(section == "[REG_ID2]")
 					{
 						this.m_RegId2 = s == "True" ? true : false;
 					}
 
 					//[ REG_ID3 ]
-					if(file == "[REG_ID3]")
+					if(section == "[REG_ID3]")
 					{
 						this.m_RegId3 = s == "True" ? true : false;
 					}
 
 					//[ REG_IDLEN ]
-					if(file == "[REG_IDLEN]")
+					if(section == "[REG_IDLEN]")
 					{
 						this.m_RegIdLen = LIB.ToInt(s);
 					}
 
-				}//if( s.Substring(0, 1) == "[" && s.Substring(1, 1) != "[" )
+				}//if( s.Length > 1 && s.Substring(0, 1) == "[" && s.Substring(1, 1) != "[" )
 			}//while (reader.Peek() != -1)
 
             reader.Close();

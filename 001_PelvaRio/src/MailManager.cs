@@ -224,14 +224,14 @@ namespace PelvaRio
 		public void Read()
 		{
 			string w_Section = null;
-			string w_Key = DEF.WORK_DIR + "\\JOB\\" + jobID + ".JOB";
-			FileInfo f = new FileInfo(w_Key);
+			string w_Path = DEF.WORK_DIR + "\\JOB\\" + jobID + ".JOB";
+			FileInfo f = new FileInfo(w_Path);
 			// A missing job file leaves the defaults in place rather than failing.
 			if( f.Exists == false ) {
 				return;
 			}
 			
-			StreamReader inp = new StreamReader( w_Key, System.Text.Encoding.GetEncoding("UTF-8") );
+			StreamReader inp = new StreamReader( w_Path, System.Text.Encoding.GetEncoding("UTF-8") );
 			while( inp.Peek() != -1 ) {
 				string ss = inp.ReadLine() ;
 				// A line is a section header only if it starts with one "[" and has at least two
@@ -295,41 +295,41 @@ namespace PelvaRio
 
 		public void Write( string kind )
 		{
-			string w_Key = DEF.WORK_DIR + "\\JOB\\" + jobID + ".JOB";
+			string w_Path = DEF.WORK_DIR + "\\JOB\\" + jobID + ".JOB";
 			// The file is rewritten whole; m_MailKind is not written, the kind argument takes its
 			// place.
-			StreamWriter inp = File.CreateText( w_Key );
-			inp.WriteLine( "[MAIL_KIND]" );   
-			inp.WriteLine( kind );   
-			inp.WriteLine( "[FROM_MAIL]" );   
-			inp.WriteLine( this.m_FromMail );	 
-			inp.WriteLine( "[FROM_NAME]" );   
-			inp.WriteLine( this.m_FromName );	 
-			inp.WriteLine( "[REPLY_TO]" );   
-			inp.WriteLine( this.m_ReplyTo );	 
-			inp.WriteLine( "[RCPT_NAME]" );   
-			inp.WriteLine( this.m_RcptName );	 
-			inp.WriteLine( "[GROUP]" );   
-			inp.WriteLine( this.m_Group ); 	 
-			inp.WriteLine( "[SUBGRP]" );   
-			inp.WriteLine( this.m_SubGrp ); 	 
-			inp.WriteLine( "[ENCODE]" );   
-			inp.WriteLine( this.m_Encode.ToString() );  
-			inp.WriteLine( "[KIND]" );   
-			inp.WriteLine( this.m_Kind.ToString() );	 
-			inp.WriteLine( "[TYPE]" );   
-			inp.WriteLine( this.m_Type.ToString() );	 
-			inp.WriteLine( "[NOSEND]" );   
-			inp.WriteLine( this.m_NoSend.ToString() );	 
-			inp.WriteLine( "[FILTER]" );   
-			inp.WriteLine( this.m_Filter.ToString() );	 
-			inp.WriteLine( "[DATE]" );   
-			inp.WriteLine( this.m_Date );	 
-			inp.WriteLine( "[SUBJECT]" );   
-			inp.WriteLine( this.m_Subject );	 
-			inp.WriteLine( "[SOURCE]" );   
-			inp.Write( this.m_Source );	 
-			inp.Close() ;
+			StreamWriter outp = File.CreateText( w_Path );
+			outp.WriteLine( "[MAIL_KIND]" );   
+			outp.WriteLine( kind );   
+			outp.WriteLine( "[FROM_MAIL]" );   
+			outp.WriteLine( this.m_FromMail );	 
+			outp.WriteLine( "[FROM_NAME]" );   
+			outp.WriteLine( this.m_FromName );	 
+			outp.WriteLine( "[REPLY_TO]" );   
+			outp.WriteLine( this.m_ReplyTo );	 
+			outp.WriteLine( "[RCPT_NAME]" );   
+			outp.WriteLine( this.m_RcptName );	 
+			outp.WriteLine( "[GROUP]" );   
+			outp.WriteLine( this.m_Group ); 	 
+			outp.WriteLine( "[SUBGRP]" );   
+			outp.WriteLine( this.m_SubGrp ); 	 
+			outp.WriteLine( "[ENCODE]" );   
+			outp.WriteLine( this.m_Encode.ToString() );  
+			outp.WriteLine( "[KIND]" );   
+			outp.WriteLine( this.m_Kind.ToString() );	 
+			outp.WriteLine( "[TYPE]" );   
+			outp.WriteLine( this.m_Type.ToString() );	 
+			outp.WriteLine( "[NOSEND]" );   
+			outp.WriteLine( this.m_NoSend.ToString() );	 
+			outp.WriteLine( "[FILTER]" );   
+			outp.WriteLine( this.m_Filter.ToString() );	 
+			outp.WriteLine( "[DATE]" );   
+			outp.WriteLine( this.m_Date );	 
+			outp.WriteLine( "[SUBJECT]" );   
+			outp.WriteLine( this.m_Subject );	 
+			outp.WriteLine( "[SOURCE]" );   
+			outp.Write( this.m_Source );	 
+			outp.Close() ;
 		}
 	}
 	internal struct myJobMgr

@@ -144,10 +144,10 @@ namespace PelvaRio
 		}
 		#endregion
 
-		public Reserve(MainForm prent)
+		public Reserve(MainForm parent)
 		{
 			InitializeComponent();
-			this.main = prent;
+			this.main = parent;
 		}
 
 		private void Reserve_Load(object sender, System.EventArgs e)

@@ -147,16 +147,16 @@ namespace PelvaRio
 			StreamReader reader = new StreamReader(addFile, System.Text.Encoding.Default);
 
 			string wkAddr = null;
-			string wkName = null;
-			string wkKig = null;
-			string wkKyo = null;
+			string wkDomain = null;
+			string wkMemberName = null;
+			string wkMemberID = null;
 
 			while ((work = reader.ReadLine()) != null) 
 			{
 				// メールアドレスをチェック
-				LibGui.ParseEmail(work, out wkAddr, out wkName, out wkKig, out wkKyo);
+				LibGui.ParseEmail(work, out wkAddr, out wkDomain, out wkMemberName, out wkMemberID);
 
-				if( wkAddr != null && wkName != null )
+				if( wkAddr != null && wkDomain != null )
 				{
 					this.addrCount ++;
 
@@ -167,21 +167,21 @@ namespace PelvaRio
 						break;
 					}
 
-					// 表示名がなかった場合は、アドレスを名称とする
-					if( wkKyo == null || wkKyo.Trim().Length <= 0 )
+					// 会員IDが空白ならアドレスを入れる
+					if( wkMemberID == null || wkMemberID.Trim().Length <= 0 )
 					{
-						wkKyo = wkAddr;
+						wkMemberID = wkAddr;
 					}
 
 					// 追加データを作成
 					object[] obj = new object[] 
 							{	0						// リスト管理
 								, wkAddr					// メールアドレス
-								, wkName					// 名称
-								, -1					// PC環境
-								, 0					// ステータス
-								, wkKig					// 記号
-								, wkKyo					// 共通
+								, wkDomain					// ドメイン
+								, -1					// 送信結果
+								, 0					// 拒否
+								, wkMemberName					// 名前
+								, wkMemberID					// 会員ID
 							};
 					list.Add(obj);
 				}

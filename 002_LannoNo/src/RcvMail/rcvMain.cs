@@ -68,7 +68,7 @@ namespace RcvMail {
 
 					// ヘッダから文字コードを「文字セットの取得」
 					AstMailMessageReader.AstHeader header;
-					header = new AstMailMessageReader.AstHeader( strHeader.ToString(), System.Text.Encoding.ASCII );
+					header = new AstMailMessageReader.AstHeader( strHeader, System.Text.Encoding.ASCII );
 
 					// 文字コードのエンコードを取得
 					System.Text.Encoding enc = null;
