@@ -77,26 +77,26 @@ namespace SelfDNS
             String[] s = server.Split('.');
             if (s != null && s.Length > 0)
             {
-                bool addr = true;
+                bool valid = true;
                 for (int i = 0; i < s.Length; i++)
                 {
                     try {
-                        int idx = Int32.Parse(s[i]);
+                        int octet = Int32.Parse(s[i]);
 
                         // 앞자리가 0일 경우 false
-                        if (i == 0 && idx == 0)
+                        if (i == 0 && octet == 0)
                         {
-                            addr = false;
+                            valid = false;
                             break;
                         }
                     }
                     catch (Exception ex){
-                        addr = false;
+                        valid = false;
                     }
                 }
 
                 // A server already in the list is not added a second time.
-                if (addr && !arr.Contains(server))
+                if (valid && !arr.Contains(server))
                 {
                     arr.Add(server);
                 }

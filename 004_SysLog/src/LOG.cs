@@ -39,9 +39,9 @@ namespace SysLog{
 		public static void syslog(string format,params object[] args){
 			if(LOG_FLG == 0)return;
 			string log	= string.Format(format, args);
-			string mskt	= System.DateTime.Now.ToString("HH:mm:ss");
+			string time	= System.DateTime.Now.ToString("HH:mm:ss");
 			lock(arr_log) {
-				arr_log.Add(mskt + " : " + log);
+				arr_log.Add(time + " : " + log);
 			}
 		}
 
